@@ -46,8 +46,13 @@ namespace RFeratorCPPWF
 			return this.g4h.rfcfg.SNum;
 		}
 
-		private void HubCfgSM()
+		public HubCfgStateMachine()
 		{
+			this.g4h = new G4DongleCnx();
+			this.g4h.OnCnxEvent += new CnxEventHandler(this.CnxReady);
+			this.g4h.OnCnxError += new CnxErrorEventHandler(this.CnxError);
+			this.g4h.OnWriteComplete += new WriteEventHandler(this.WriteComplete);
+			this.g4h.OnWriteError += new WriteErrorEventHandler(this.WriteError);
 		}
 
 		//

@@ -27,6 +27,16 @@ namespace RFeratorCPPWF
         private bool _FileSaved;
         private bool _DongleCfgChanged;
         private bool _HubMapChanged;
+
+        public RFStateMachine()
+        {
+            g4h = new G4DongleCnx();
+            g4h.OnCnxEvent += new CnxEventHandler(CnxReady);
+            g4h.OnCnxError += new CnxErrorEventHandler(CnxError);
+            g4h.OnWriteComplete += new WriteEventHandler(WriteComplete);
+            g4h.OnWriteError += new WriteErrorEventHandler(WriteError);
+        }
+
         #region Properties
         public string G4DFolder
         {
