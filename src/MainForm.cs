@@ -23,7 +23,7 @@ namespace RFeratorCPPWF
         public MainForm()
         {
             Text = "G4 System RF Setup";
-            ClientSize = new System.Drawing.Size(640, 560);
+            ClientSize = new System.Drawing.Size(720, 560);
             hcsm.pDSM = rfsm;
 
             FlowLayoutPanel page = new FlowLayoutPanel();
@@ -54,6 +54,8 @@ namespace RFeratorCPPWF
             AddButton(hubButtons, "End", () => hcsm.End());
             AddButton(hubButtons, "Reset Hub List", () => { rfsm.ResetHubList(); RefreshHubList(); });
 
+            // Room for the longest instruction, so the buttons stay where they are.
+            dongleInstrux.MinimumSize = hubInstrux.MinimumSize = new System.Drawing.Size(0, 64);
             hubList.Width = 400;
             hubList.Height = 160;
             foreach (Control c in new Control[] { dongleState, dongleInstrux, dongleButtons, hubState, hubInstrux, hubButtons, hubList })
