@@ -95,10 +95,13 @@ namespace RFeratorCPPWF
         }
 
         // The machines raise their events on thread-pool threads too: run the handler on the UI
-        // thread.
+        // thread. An event raised on the UI thread is handled at once, since a machine raises it
+        // after starting the work whose own events may already be queued.
         private void OnUi(MethodInvoker handler)
         {
-            if (IsHandleCreated && !IsDisposed)
+            if (!InvokeRequired)
+                handler();
+            else if (IsHandleCreated && !IsDisposed)
                 BeginInvoke(handler);
         }
 
