@@ -446,9 +446,9 @@ namespace RFeratorCPPWF
                             //is there a configuration file matching the given dongle's serial number?
                             if (!g4h.ReadCfgFile(this.G4DPath))
                             {
-                                Debug.WriteLine(String.Format("RFStateMachine::SetState {0}", eRFState._DPRECONFIGURED));
-                                eState = eRFState._DPRECONFIGURED;
-                                OnNewStateEvent(new NewStateEventArgs(StateDisplayStr(), StateInstruxStr(), eRFState._DPRECONFIGURED));
+                                Debug.WriteLine(String.Format("RFStateMachine::SetState {0}", eRFState._DPRECFG_NOFILE));
+                                eState = eRFState._DPRECFG_NOFILE;
+                                OnNewStateEvent(new NewStateEventArgs(StateDisplayStr(), StateInstruxStr(), eRFState._DPRECFG_NOFILE));
                             }
                             else
                             {
