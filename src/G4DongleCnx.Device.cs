@@ -38,9 +38,11 @@ namespace RFeratorCPPWF
         /// </summary>
         public unsafe bool WriteConfig()
         {
+            if (!ValidHandle())
+                return false;
             StringWriter record = new StringWriter();
             new XmlSerializer(typeof(RFConfig)).Serialize(record, rfcfg);
-            return ValidHandle() && G4Usb.Write((IntPtr)hG4Cnx, record.ToString());
+            return G4Usb.Write((IntPtr)hG4Cnx, record.ToString());
         }
 
         public static unsafe void DiscoverDongle_ThreadProc(Object stateInfo)

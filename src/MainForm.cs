@@ -111,9 +111,12 @@ namespace RFeratorCPPWF
             shownHubs.AddRange(rfsm.JoinedHubs);
             shownHubs.AddRange(rfsm.UnjoinedHubs);
             hubList.Items.Clear();
-            foreach (JoinedHub hub in shownHubs)
+            for (int i = 0; i < shownHubs.Count; i++)
+            {
+                JoinedHub hub = (JoinedHub)shownHubs[i];
                 hubList.Items.Add(string.Format("Hub {0}   {1}   {2}", hub.ID + 1, hub.SNum,
-                    rfsm.JoinedHubs.Contains(hub) ? "joined" : "not joined"));
+                    i < rfsm.JoinedHubs.Count ? "joined" : "not joined"));
+            }
         }
 
         private void ApplyHub()
