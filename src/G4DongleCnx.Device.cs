@@ -87,9 +87,11 @@ namespace RFeratorCPPWF
 
         /// <summary>
         /// Looks for a device of the wanted kind until DiscoveryWaitMs has passed, then takes any
-        /// G4 device present. The device found is opened and its record (SNum, _device_id,
-        /// _direct2hub and the hub map) read into rfcfg; the hub lists stay as they are. Returns
-        /// the open handle, or IntPtr.Zero when nothing is found or bConnecting drops.
+        /// G4 device present. The device found is opened and its _direct2hub read into rfcfg;
+        /// its SNum, _device_id and hub map are read too while rfcfgInitialized is false, so a
+        /// reconnect without Initialize keeps the configuration made here. The hub lists stay as
+        /// they are. Returns the open handle, or IntPtr.Zero when nothing is found or bConnecting
+        /// drops.
         /// </summary>
         private IntPtr Discover(bool hub)
         {
@@ -103,10 +105,14 @@ namespace RFeratorCPPWF
                     RFConfig record = ReadRecord(h);
                     if (record != null && (anyKind || (record._direct2hub != 0) == hub))
                     {
-                        rfcfg.SNum = record.SNum;
-                        rfcfg._device_id = record._device_id;
+                        if (!rfcfgInitialized)
+                        {
+                            rfcfg.SNum = record.SNum;
+                            rfcfg._device_id = record._device_id;
+                            rfcfg.hubMap = record.hubMap;
+                            rfcfgInitialized = true;
+                        }
                         rfcfg._direct2hub = record._direct2hub;
-                        rfcfg.hubMap = record.hubMap;
                         return h;
                     }
                     G4Usb.Close(h);

@@ -242,8 +242,10 @@ namespace RFeratorCPPWF
             
            errMsg = err;
            bConnecting = false;
-           // Back to _NONE, so the next hub connect starts again from the boot-wait stage.
+           // Back to _NONE, so the next hub connect starts again from the boot-wait stage, and
+           // the next discovery reads the device's configuration afresh.
            eState = eG4CnxState._NONE;
+           rfcfgInitialized = false;
             if (OnCnxError != null)
                 OnCnxError();
         }

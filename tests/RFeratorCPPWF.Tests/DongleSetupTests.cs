@@ -137,6 +137,26 @@ namespace RFeratorCPPWF.Tests
                 rig.RF.Retry();
                 rig.WaitRF(eRFState._DCFG_DONE);
                 Assert.Contains("<hubMap>", File.ReadAllText(Path.Combine(rig.Bus, Rig.Dongle)));
+                Assert.Equal(RFConfig.DongleDeviceID, rig.Record(Rig.Dongle)._device_id);
+            }
+        }
+
+        [Fact]
+        public void RetryingAFailedWrite_AfterTheDongleIsLost_StartsOverWithTheDongleAsItIs()
+        {
+            using (Rig rig = new Rig())
+            {
+                rig.ConnectNewDongle();
+                rig.RF.Next();
+                rig.Unplug(Rig.Dongle);
+                rig.RF.Apply();
+                rig.WaitRF(eRFState._DCFG_ERROR);
+                rig.RF.Retry();
+                rig.WaitRF(eRFState._DCNX_ERROR);
+
+                rig.Plug(Rig.Dongle);
+                rig.RF.Retry();
+                rig.WaitRF(eRFState._DCONNECTED);
             }
         }
 
