@@ -164,7 +164,7 @@ namespace RFeratorCPPWF
             if (b == false)
             {
                 
-                me.errMsg = null;
+                me.errMsg = "Error writing to the G4 device.";
                 if (me.OnWriteError != null)
                     me.OnWriteError();
             }

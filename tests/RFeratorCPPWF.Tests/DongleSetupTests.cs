@@ -132,6 +132,7 @@ namespace RFeratorCPPWF.Tests
                 rig.Unplug(Rig.Dongle);
                 rig.RF.Apply();
                 Assert.Equal("Dongle Configuration Failed.", rig.WaitRF(eRFState._DCFG_ERROR).DisplayString);
+                Assert.Equal("Error writing to the G4 device.", rig.RF.g4h.ErrorMsg);
 
                 rig.Plug(Rig.Dongle);
                 rig.RF.Retry();
