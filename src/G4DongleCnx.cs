@@ -95,16 +95,14 @@ namespace RFeratorCPPWF
         {
             bConnecting = true;
             errMsg = "";
-            Boolean b = System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(DiscoverDongle_ThreadProc), this);
-            return b;
+            return System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(DiscoverDongle_ThreadProc), this);
 
         }
         public bool ConnectHub()
         {
             bConnecting = true;
             errMsg = "";
-            Boolean b = System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(DiscoverHub_ThreadProc), this);
-            return b;
+            return System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(DiscoverHub_ThreadProc), this);
 
         }
 
@@ -115,8 +113,7 @@ namespace RFeratorCPPWF
         public  bool ConfigureDongle()
         {
             errMsg = "";
-            Boolean b = System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(Configure_ThreadProc), this);
-            return b;
+            return System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(Configure_ThreadProc), this);
 
         }
 
@@ -147,8 +144,7 @@ namespace RFeratorCPPWF
 
         public  bool ConfigureHub()
         {
-            bool b = System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(Configure_ThreadProc), this);
-            return b;
+            return System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(Configure_ThreadProc), this);
 
         }
 
@@ -160,8 +156,7 @@ namespace RFeratorCPPWF
         {
             G4DongleCnx me = stateInfo as G4DongleCnx;
 
-            bool b = me.WriteConfig();
-            if (b == false)
+            if (!me.WriteConfig())
             {
                 
                 me.errMsg = "Error writing to the G4 device.";

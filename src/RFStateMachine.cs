@@ -122,9 +122,7 @@ namespace RFeratorCPPWF
         {
             get
             {
-                JoinedHub unjoinedHub;
-                unjoinedHub = (JoinedHub)g4h.rfcfg.unjoinedHubs[0];
-                return unjoinedHub;
+                return (JoinedHub)g4h.rfcfg.unjoinedHubs[0];
             }
         }
  
@@ -135,9 +133,7 @@ namespace RFeratorCPPWF
         {
             get 
             {
-                JoinedHub joinedHub;
-                joinedHub = (JoinedHub)g4h.rfcfg.joinedHubs[0];
-                return joinedHub; 
+                return (JoinedHub)g4h.rfcfg.joinedHubs[0];
             }
         } 
 
@@ -152,7 +148,7 @@ namespace RFeratorCPPWF
 
         public void SetDefaultG4DFilePath()
         {
-            string defaultD, parentFiles, csnum;
+            string defaultD, parentFiles;
 
             parentFiles = String.Format("{0}\\..\\Obreria\\G4 Files", System.Environment.GetFolderPath(System.Environment.SpecialFolder.Windows));
             // Registry.GetValue returns the fallback only when the value is missing from an
@@ -161,10 +157,9 @@ namespace RFeratorCPPWF
             defaultD = (string)Registry.GetValue("HKEY_CURRENT_USER\\Software\\Obreria", "G4Files111", parentFiles);
             _G4DFolder = defaultD;
 
-            csnum = g4h.rfcfg.SNum;
             // The file name is the dongle serial number plus ".g4d", e.g. serial "1234" gives
             // "1234.g4d".
-            _G4DFile = String.Format("{0}.g4d", csnum);
+            _G4DFile = String.Format("{0}.g4d", g4h.rfcfg.SNum);
         }
 
         #region State Transition Functions
@@ -290,8 +285,7 @@ namespace RFeratorCPPWF
         {
             this._G4DFolder = folder;
             Debug.WriteLine(String.Format("RFStateMachine::OnEvent {0}, Current State = {1}\r\n", eRFSMEvent._USERSAVE, eState));
-            bool ret = this.OnUserSave();
-            return ret;
+            return this.OnUserSave();
         }
 
         /// <summary>
@@ -305,8 +299,7 @@ namespace RFeratorCPPWF
             this._G4DFile = Path.GetFileName(fp);
 
             Debug.WriteLine(String.Format("RFStateMachine::OnEvent {0}, Current State = {1}\r\n", eRFSMEvent._USEROPENFILE, eState));
-            bool ret = this.OnUserOpenFile();
-            return ret;
+            return this.OnUserOpenFile();
         }
 
         // bool returns false if an internal error occurs.
@@ -1076,30 +1069,17 @@ namespace RFeratorCPPWF
         /// </summary>
         public bool OnUserSave()
         {
-            //g4d file name is a combination.
-            string g4d, folder, file;
-            file = this.G4DFile;
-            folder = this.G4DFolder;
-            g4d = String.Format("{0}\\{1}", folder, file);
-
             // On failure the state and _FileSaved stay unchanged, the error event carries
             // g4h.ErrorMsg and the full path, and the caller gets false.
-            if (!g4h.WriteCfgFile(g4d))//write failed
+            if (!g4h.WriteCfgFile(this.G4DPath))//write failed
             {
-                //formatting different but same string for two purposes
-                string f, g, befile;
-                f = this.G4DFile;
-                g = this.G4DFolder;
-                befile = String.Format("{0}\\{1}", g, f);
-                RFSMErrorEventArgs bu = new RFSMErrorEventArgs(g4h.ErrorMsg, String.Format("Error Writing {0}", befile), eState);
                 //bad, or error writing the file
-                OnRFSMErrorEvent(bu);
+                OnRFSMErrorEvent(new RFSMErrorEventArgs(g4h.ErrorMsg, String.Format("Error Writing {0}", this.G4DPath), eState));
                 return false;
             }
             else//write succeeded
             {
                 //update states
-                _FileSaved = true;
                 Debug.WriteLine(String.Format("RFStateMachine::SetState {0}", eRFState._FILESAVE_DONE));
                 eState = eRFState._FILESAVE_DONE;
                 _FileSaved = true;
@@ -1119,22 +1099,10 @@ namespace RFeratorCPPWF
 
         public bool OnUserOpenFile()
         {
-            //g4d file name is a combination.
-            string g4d, folder, file;
-            file = this.G4DFile;
-            folder = this.G4DFolder;
-            g4d = String.Format("{0}\\{1}", folder, file);
-
-            if (!g4h.ReadCfgFile(g4d))
+            if (!g4h.ReadCfgFile(this.G4DPath))
             {
-                //formatting different but same string for two purposes
-                string f, g, beFile;
-                f = this.G4DFile;
-                g = this.G4DFolder;
-                beFile = String.Format("{0}\\{1}", g, f);
-                RFSMErrorEventArgs u = new RFSMErrorEventArgs(g4h.ErrorMsg, String.Format("Error Reading {0}", beFile), eState);
                 //bad, or error reading the file
-                OnRFSMErrorEvent(u);
+                OnRFSMErrorEvent(new RFSMErrorEventArgs(g4h.ErrorMsg, String.Format("Error Reading {0}", this.G4DPath), eState));
                 return false;
             }
             else
@@ -1255,10 +1223,7 @@ namespace RFeratorCPPWF
                 case eRFState._DPRECONFIGURED:
                 case eRFState._WAITUSER_DRFG_NEXT:
                 case eRFState._WAITUSER_DCFG_APPLY:
-                    {
-                        string ssnum = g4h.rfcfg.SNum;
-                        return "RF Dongle Connected: Serial Num " + ssnum;
-                    }
+                    return "RF Dongle Connected: Serial Num " + g4h.rfcfg.SNum;
                 case eRFState._SETDCFG:
                     return "Configuring Dongle..";
                 case eRFState._DCFG_DONE:
@@ -1282,11 +1247,7 @@ namespace RFeratorCPPWF
                 case eRFState._FINISHDCFG_SKIPPED:
                     return "Step 5: Dongle Not Updated.";
                 case eRFState._FILESAVE_SKIPPED:
-                    {
-                        string filesave_skipped;
-                        filesave_skipped = this.G4DFile;
-                        return "Step 6: Configuration file " + filesave_skipped + " Not Saved.";
-                    }
+                    return "Step 6: Configuration file " + this.G4DFile + " Not Saved.";
                 case eRFState._FILESAVE_DONE:
                     return this.G4DPath + " Saved.";
                 case eRFState._RFSM_DONE:
@@ -1307,7 +1268,6 @@ namespace RFeratorCPPWF
         }
         public String StateInstruxStr()
         {
-            string filesave_done;
             switch (eState)
             {
                 case eRFState._NOTSTARTED:
@@ -1320,13 +1280,7 @@ namespace RFeratorCPPWF
                 case eRFState._WAITUSER_DRFG_NEXT:
                     return "Step 2: Select the RF Channel Group for this Dongle.";
                 case eRFState._DPRECFG_NOFILE:
-                    {
-                        //formatting different but same string for two purposes
-                        string ssnum, file;
-                        file = this.G4DFile;
-                        ssnum = g4h.rfcfg.SNum;
-                        return string.Format("RF Dongle Serial Num {0}\r\nThis dongle has been configured before, but \r\nmatching dongle configuration file\r\n{1} cannot be found.", ssnum, file);
-                    }
+                    return string.Format("RF Dongle Serial Num {0}\r\nThis dongle has been configured before, but \r\nmatching dongle configuration file\r\n{1} cannot be found.", g4h.rfcfg.SNum, this.G4DFile);
                 case eRFState._WAITUSER_DCFG_APPLY:
                     return "Step 3: When Ready, Program this Dongle Configuration. ";
                 case eRFState._SETDCFG:
@@ -1345,8 +1299,7 @@ namespace RFeratorCPPWF
                     return null;
                 case eRFState._FINISHDCFG_DONE:
                 case eRFState._FINISHDCFG_SKIPPED:
-                    filesave_done = this.G4DFile;
-                    return  "Step 6: Save G4 Configuration to file\r\n" + filesave_done;
+                    return "Step 6: Save G4 Configuration to file\r\n" + this.G4DFile;
                 case eRFState._FINISHDCFG_RETRYCNX:
                     return "Please Plug in Dongle for update.";
                 case eRFState._FINISHDCFG_RETRYCFG:
