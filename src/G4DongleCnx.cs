@@ -127,7 +127,7 @@ namespace RFeratorCPPWF
         {
 
             // A device id of 0xff marks a dongle that has no configuration yet.
-            return (rfcfg._device_id == (byte)0xff);
+            return (rfcfg._device_id == 0xff);
 
 
         }
@@ -174,7 +174,7 @@ namespace RFeratorCPPWF
         public unsafe bool ValidHandle()
         {
             
-            return ((hG4Cnx != (void*)-1) ? true : false);
+            return hG4Cnx != (void*)-1;
         }
 
 
@@ -313,9 +313,9 @@ namespace RFeratorCPPWF
         }
 
 
-        protected virtual void Dispose(bool a)
+        protected virtual void Dispose(bool disposing)
         {
-            if (a == true)
+            if (disposing)
                 Close();
         }
 

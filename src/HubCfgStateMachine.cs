@@ -2,9 +2,6 @@
 
 using System;
 using System.Diagnostics;
-using System.Runtime.ExceptionServices;
-using System.Runtime.InteropServices;
-using System.Runtime.CompilerServices;
 
 namespace RFeratorCPPWF
 {
@@ -760,13 +757,12 @@ namespace RFeratorCPPWF
 		}
 
 
-		[HandleProcessCorruptedStateExceptions]
-		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool bDisposing)
+		protected virtual void Dispose(bool bDisposing)
 		{
 			// g4h is disposed only on an explicit Dispose, never from a finalizer path.
 			if (bDisposing)
 			{
-				((IDisposable)this.g4h).Dispose();
+				this.g4h.Dispose();
 			}
 		}
 

@@ -415,11 +415,11 @@ namespace RFeratorCPPWF
                         //no g4d changes to save yet.
                         this.SetDefaultG4DFilePath();
 
-                        // A device id of '\xFF' takes the brand-new path. The state is published
+                        // A device id of 0xFF takes the brand-new path. The state is published
                         // as _DCONNECTED, InitBrandNewDongle then fills in defaults, and
                         // DongleCfgChanged is set true. Any other id sets it false and looks for a
                         // matching file.
-                        if (g4h.rfcfg._device_id == '\xFF')
+                        if (g4h.rfcfg._device_id == 0xFF)
                         {
                             Debug.WriteLine(String.Format("RFStateMachine::SetState {0}", eRFState._DCONNECTED));
                             eState = eRFState._DCONNECTED;
@@ -1335,7 +1335,7 @@ namespace RFeratorCPPWF
         {
             if (disposing)
             {
-                ((IDisposable)g4h).Dispose();
+                g4h.Dispose();
             }
         }
 
