@@ -34,9 +34,7 @@ namespace RFeratorCPPWF
             rfcfg = new RFConfig();
 
 
-            bConnecting = false;
             Close();
-            eState = eG4CnxState._NONE;
             rfcfgInitialized = false;
 
             errMsg = "";

@@ -666,7 +666,7 @@ namespace RFeratorCPPWF
 					// to joined. The Contains check keeps a reconfigured hub from being listed
 					// twice.
 					this.hub.SNum = this.g4h.rfcfg.SNum;
-					// Update pRFS
+					// Update pDSM
 					this.pDSM.g4h.rfcfg.unjoinedHubs.Remove( this.hub);
 					if( !this.pDSM.g4h.rfcfg.joinedHubs.Contains( this.hub))
 						this.pDSM.g4h.rfcfg.joinedHubs.Add( this.hub);

@@ -396,8 +396,6 @@ namespace RFeratorCPPWF
             _DongleFinished = false;
             _FileSaved = false;
 
-            g4h.Initialize();
-
             //update frontend/host listener with our new state.
             OnNewStateEvent(new NewStateEventArgs(StateDisplayStr(), StateInstruxStr(), eRFState._NOTSTARTED));
         }
