@@ -1,7 +1,4 @@
 using System;
-using System.Data;
-using System.Configuration;
-using System.Windows.Forms;
 using System.IO;
 using Microsoft.Win32;
 using System.Diagnostics;
