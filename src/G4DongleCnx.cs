@@ -153,17 +153,9 @@ namespace RFeratorCPPWF
             G4DongleCnx me = stateInfo as G4DongleCnx;
 
             if (!me.WriteConfig())
-            {
-                
-                me.errMsg = "Error writing to the G4 device.";
-                if (me.OnWriteError != null)
-                    me.OnWriteError();
-            }
+                me.SetWriteError("Error writing to the G4 device.");
             else
-            {
-                if (me.OnWriteComplete != null)
-                    me.OnWriteComplete();
-            }
+                me.SetWriteComplete();
         }
 
 
